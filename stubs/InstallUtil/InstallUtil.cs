@@ -22,7 +22,7 @@ namespace InstallUtil
 					int iEquals = strArg.IndexOf('=');
 					context.Parameters[strArg.Substring(1, iEquals - 1)] = strArg.Substring(iEquals + 1);
 				}
-				else if (strArg == "/u" || strArg == "-u" || strArg == "/uninstall" || strArg == "-uninstall")
+				else if (strArg == "/u" || strArg == "/uninstall")
 				{
 					bUninstall = true;
 				}
