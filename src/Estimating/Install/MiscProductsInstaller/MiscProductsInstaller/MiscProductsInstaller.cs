@@ -334,7 +334,7 @@ namespace Sage.Services
 			{
 				TraceContextParameters();
 				string strXmlFile = this.Context.Parameters["MiscProductsXmlFile"];
-				//This file should be in the shared folder for theSolvinor Office Suite.
+				//This file should be in the shared folder for the Solvinor Office Suite.
 				strXmlFile = Path.Combine(GetSharedFolder(), strXmlFile);
 				string strSuiteName = this.Context.Parameters["productSuiteName"];
 				string strSuiteVersion = this.Context.Parameters["productVersion"];
@@ -356,7 +356,7 @@ namespace Sage.Services
 			{
 				TraceContextParameters();
 				string strXmlFile = this.Context.Parameters["MiscProductsXmlFile"];
-				//This file should be in the shared folder for theSolvinor Office Suite.
+				//This file should be in the shared folder for the Solvinor Office Suite.
 				strXmlFile = Path.Combine(GetSharedFolder(), strXmlFile);
 				string strSuiteName = this.Context.Parameters["productSuiteName"];
 				string strSuiteVersion = this.Context.Parameters["productVersion"];
